@@ -27,6 +27,50 @@ namespace SOLNOTEC.Devices
         public const string cOutput = "output";
 
         /// <summary>
+        /// The Envy's TCP protocol: CRLF lines, keyword first. The core-state query is several
+        /// commands joined by CRLF (send adds the last one); the profile query is followed directly
+        /// by the group, and list ends are the keyword with a trailing dot.
+        /// </summary>
+        public const string cQueryCoreStateCommand = "GetMacAddress\r\nGetIncomingSignalInfo\r\nGetOutgoingSignalInfo\r\nGetAspectRatio\r\nGetMaskingRatio\r\nGetActiveProfile";
+        public const string cQueryGroupsCommand = "EnumProfileGroups";
+        public const string cQueryProfilesCommand = "EnumProfiles ";
+        public const string cHeartbeatCommand = "Heartbeat";
+        public const string cKeyPressCommand = "KeyPress ";
+        public const string cActivateProfileCommand = "ActivateProfile ";
+        public const string cErrorResponse = "ERROR";
+        public const string cWelcomeResponse = "WELCOME";
+        public const string cStandbyResponse = "Standby";
+        public const string cPowerOffResponse = "PowerOff";
+        public const string cNoSignalResponse = "NoSignal";
+        public const string cIncomingSignalInfoResponse = "IncomingSignalInfo";
+        public const string cOutgoingSignalInfoResponse = "OutgoingSignalInfo";
+        public const string cAspectRatioResponse = "AspectRatio";
+        public const string cMaskingRatioResponse = "MaskingRatio";
+        public const string cActiveProfileResponse = "ActiveProfile";
+        public const string cActivateProfileResponse = "ActivateProfile";
+        public const string cMacAddressResponse = "MacAddress";
+        public const string cGroupResponse = "ProfileGroup";
+        public const string cListGroupsBeginResponse = "ProfileGroup.";
+        public const string cListProfileResponse = "Profile";
+        public const string cListProfilesEndResponse = "Profile.";
+        public const string cCreateProfileGroupResponse = "CreateProfileGroup";
+        public const string cDeleteProfileGroupResponse = "DeleteProfileGroup";
+        public const string cRenameProfileGroupResponse = "RenameProfileGroup";
+        public const string cCreateProfileResponse = "CreateProfile";
+        public const string cDeleteProfileResponse = "DeleteProfile";
+        public const string cRenameProfileResponse = "RenameProfile";
+
+        /// <summary>
+        /// Group ids and the group text commands use for them (SOLNOTECMadVR.commandGroup); a custom
+        /// group's id is cMenuGroupPrefix (18 characters) followed by its number.
+        /// </summary>
+        public const string cProfileGroupId = "sourceProfileGroup";
+        public const string cProfileGroup = "SOURCE";
+        public const string cMenuGroupId = "displayProfileGroup";
+        public const string cMenuGroup = "DISPLAY";
+        public const string cMenuGroupPrefix = "customProfileGroup";
+
+        /// <summary>
         /// Guards the power state, the timer, the disposed flag, the signal, ratio and profile
         /// strings and the profile lists.
         /// </summary>

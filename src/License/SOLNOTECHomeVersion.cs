@@ -86,11 +86,12 @@ namespace SOLNOTEC.License
 
             // "Processor" is tried before "Console", and the first match wins. The pattern needs
             // the token, a number in parentheses, then a dash followed by three dot-separated
-            // numbers; the greedy .* takes the last such dash on that line. A null response is
+            // numbers; group 1 is the whole version, groups 2 and 3 its major and minor. The
+            // greedy .* takes the last such dash on that line. A null response is
             // searched as empty, and no match returns Match.Empty, whose Success is false.
             foreach (var lToken in new[] { "Processor", "Console" })
             {
-                oResult = Regex.Match(response ?? string.Empty, Regex.Escape(lToken) + @"\s*\(\d+\).*-\s*(\d+)\.(\d+)\.(\d+)");
+                oResult = Regex.Match(response ?? string.Empty, Regex.Escape(lToken) + @"\s*\(\d+\).*-\s*((\d+)\.(\d+)\.\d+)");
                 if (oResult.Success) break;
             }
 
