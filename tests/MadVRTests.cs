@@ -184,6 +184,21 @@ namespace Tests
         }
 
         [Fact]
+        public void Power_OnWithoutAnAnswerFallsBackToOffAfter90Seconds()
+        {
+            using Peer peer = new Peer();
+            using SOLNOTECMadVR madvr = new SOLNOTECMadVR();
+            madvr.Link("127.0.0.1", peer.Port, "00:11:22:33:44:55");
+            peer.Accept();
+            peer.Send("Standby\r\n");
+            Assert.True(Wait.Until(() => madvr.envy.power.state == SOLNOTECDevicePowerState.Off));
+
+            madvr.envy.power.onOn();
+            Assert.False(Wait.Until(() => madvr.envy.power.state != SOLNOTECDevicePowerState.PoweringOn, 85000));
+            Assert.True(Wait.Until(() => madvr.envy.power.state == SOLNOTECDevicePowerState.Off, 10000));
+        }
+
+        [Fact]
         public void CommandGroup_MapsKnownAndCustomGroupIds()
         {
             Assert.Equal("SOURCE", SOLNOTECMadVR.commandGroup(" SourceProfileGroup "));

@@ -164,7 +164,7 @@ namespace SOLNOTEC.Support
 
       try
         {
-        endPoint = new IPEndPoint(resolve(host), port);
+        endPoint = new IPEndPoint(SOLNOTECUdp.resolve(host), port);
         }
 
       catch (Exception ex) when ((ex is SocketException) || (ex is ArgumentException))
@@ -378,25 +378,6 @@ namespace SOLNOTEC.Support
       catch { }
 
       socket.Close();
-      }
-
-    // An IP literal is used as is; a name takes its first IPv4 address, else its first address.
-    private static IPAddress resolve(string host)
-      {
-      if (IPAddress.TryParse(host, out IPAddress literal))
-        return literal;
-
-      IPAddress[] all = Dns.GetHostAddresses(host);
-      foreach (IPAddress a in all)
-        {
-        if (a.AddressFamily == AddressFamily.InterNetwork)
-          return a;
-        }
-
-      if (all.Length > 0)
-        return all[0];
-
-      throw new SocketException((int)SocketError.HostNotFound);
       }
     }
   }

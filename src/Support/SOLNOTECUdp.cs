@@ -84,7 +84,7 @@ namespace SOLNOTEC.Support
     //-------------------------------------------------
 
     // An IP literal is used as is; a name takes its first IPv4 address, else its first address.
-    private static IPAddress resolve(string host)
+    internal static IPAddress resolve(string host)
       {
       if (IPAddress.TryParse(host, out IPAddress literal))
         return literal;
