@@ -162,11 +162,7 @@ namespace Tests
             }
 
             using Peer peer = new Peer();
-            using SOLNOTECMadVR madvr = new SOLNOTECMadVR();
-            madvr.Link("127.0.0.1", peer.Port, "00:11:22:33:44:55");
-            peer.Accept();
-            peer.Send("Standby\r\n");
-            Assert.True(Wait.Until(() => madvr.envy.power.state == SOLNOTECDevicePowerState.Off));
+            using SOLNOTECMadVR madvr = inStandby(peer);
 
             madvr.envy.power.onOn();
             Assert.Equal(SOLNOTECDevicePowerState.PoweringOn, madvr.envy.power.state);
@@ -187,15 +183,24 @@ namespace Tests
         public void Power_OnWithoutAnAnswerFallsBackToOffAfter90Seconds()
         {
             using Peer peer = new Peer();
-            using SOLNOTECMadVR madvr = new SOLNOTECMadVR();
-            madvr.Link("127.0.0.1", peer.Port, "00:11:22:33:44:55");
-            peer.Accept();
-            peer.Send("Standby\r\n");
-            Assert.True(Wait.Until(() => madvr.envy.power.state == SOLNOTECDevicePowerState.Off));
+            using SOLNOTECMadVR madvr = inStandby(peer);
 
             madvr.envy.power.onOn();
             Assert.False(Wait.Until(() => madvr.envy.power.state != SOLNOTECDevicePowerState.PoweringOn, 85000));
             Assert.True(Wait.Until(() => madvr.envy.power.state == SOLNOTECDevicePowerState.Off, 10000));
+        }
+
+        /// <summary>
+        /// Linked with a known MAC, connected, and put in standby by the peer.
+        /// </summary>
+        private static SOLNOTECMadVR inStandby(Peer peer)
+        {
+            SOLNOTECMadVR madvr = new SOLNOTECMadVR();
+            madvr.Link("127.0.0.1", peer.Port, "00:11:22:33:44:55");
+            peer.Accept();
+            peer.Send("Standby\r\n");
+            Assert.True(Wait.Until(() => madvr.envy.power.state == SOLNOTECDevicePowerState.Off));
+            return madvr;
         }
 
         [Fact]
