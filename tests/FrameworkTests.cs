@@ -8,12 +8,14 @@ using System.Linq;
 using System.Threading;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
+using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.BaseClass.EntityModel;
 using SOLNOTEC.BaseClass.EntityModel.AV;
 using SOLNOTEC.SDK;
 using SOLNOTEC.SDK.Device;
 using SOLNOTEC.SDK.EntityModel;
+using SOLNOTEC.SDK.Extension;
 using SOLNOTEC.SDK.Host;
 using Xunit;
 
@@ -29,6 +31,17 @@ namespace Tests
         public void again(Action link) => linkAgain(link);
 
         public void done() => linkDone();
+
+        /// <summary>
+        /// A begin-apply pass whose eDict then holds the given errors, as its return sees them.
+        /// </summary>
+        public ConfigurationItemErrors begin(Dictionary<string, string> errors)
+        {
+            ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction.ActionBeginApplyingConfiguration, "Configuration", null);
+            foreach (KeyValuePair<string, string> pair in errors)
+                eDict[pair.Key] = pair.Value;
+            return handleApplyConfigurationItemsReturn();
+        }
     }
 
     public class CountingChild : CPLLCSDKDeviceChild
@@ -49,12 +62,14 @@ namespace Tests
         private static object property(CPLLCSDKDeviceChild owner, string name) => owner.PropertyValues.TryGetValue(name, out object value) ? value : null;
 
         [Fact]
-        public void LinkAgain_RunsTheLinkAtOnce_LinkDoneCancelsIt_AndDisposeStopsItForGood()
+        public void LinkAgain_RunsTheLinkAtOnce_DropsSoftErrorsOfTheFirstBeginPass_LinkDoneCancelsIt_AndDisposeStopsItForGood()
         {
             RetryExtension extension = new RetryExtension();
             int runs = 0;
             extension.again(() => Interlocked.Increment(ref runs));
             Assert.True(Wait.Until(() => runs == 1, 5000));
+            ConfigurationItemErrors errors = extension.begin(new Dictionary<string, string> { ["IP_ADDRESS"] = CPLLCIO.SOFT_ERROR_ALREADY_CONFIGURED, ["TCP_PORT"] = "Invalid port" });
+            Assert.Equal(new[] { "TCP_PORT" }, errors.Keys);
 
             extension.done();
             extension.again(() => Interlocked.Increment(ref runs));

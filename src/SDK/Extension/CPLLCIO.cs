@@ -1,7 +1,7 @@
 /*
- * Shared names and helpers of the extension framework: the status property names, choice
- * values, whether the process runs under a debugger, filling in what items leave out, and the
- * recorders of well-known configuration errors.
+ * Shared names and helpers of the extension framework: the status property names, the
+ * already-configured soft error, choice values, whether the process runs under a debugger,
+ * filling in what items leave out, and the recorders of well-known configuration errors.
  */
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -14,6 +14,7 @@ namespace SOLNOTEC.SDK.Extension
     {
         public const string RD_LICENSED = "Licensed";
         public const string RD_ENABLED = "Enabled";
+        public const string SOFT_ERROR_ALREADY_CONFIGURED = "Already configured";
 
         public static DriverEntityAvailableValue CreateAvailableValue(string key, string label)
         {

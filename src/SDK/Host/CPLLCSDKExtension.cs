@@ -391,7 +391,7 @@ namespace SOLNOTEC.SDK.Host
 
           foreach (KeyValuePair<string, string> pair in eDict)
             {
-            if (pair.Value == "CPLLCIO.SOFT_ERROR_ALREADY_CONFIGURED")        // Mask out the "CPLLCIO.SOFT_ERROR_ALREADY_CONFIGURED" as it will be corrected later.
+            if (pair.Value == CPLLCIO.SOFT_ERROR_ALREADY_CONFIGURED)        // Mask out the "CPLLCIO.SOFT_ERROR_ALREADY_CONFIGURED" as it will be corrected later.
               removeKeys.Add(pair.Key);
             }
 
