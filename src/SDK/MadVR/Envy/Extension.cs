@@ -54,7 +54,7 @@ namespace SOLNOTEC.SDK.MadVR.Envy
     private readonly Object profilesChoicesLock = new Object();
 
     public Extension(DriverControllerCreationArgs args, DriverImplementationResources resources) :
-      base(args, resources, ExtensionDeviceInstance(), ExtensionSettings(), "SOLNOTEC.SDK.MadVR.Envy")
+      base(args, resources, ExtensionDeviceInstance(), ExtensionSettings(), module)
     {
       try
       {
@@ -141,7 +141,7 @@ namespace SOLNOTEC.SDK.MadVR.Envy
         promptPolling = false,
         isTcp = true,
         defHost = string.Empty,
-        defPort = 44077
+        defPort = SOLNOTECMadVR.cPort
         };
       }
 
