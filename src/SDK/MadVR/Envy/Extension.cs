@@ -176,7 +176,7 @@ namespace SOLNOTEC.SDK.MadVR.Envy
       {
       try
         {
-        onConsole?.Invoke($"{module}: applyCongiruation(action={action}, stepId={stepId}");
+        onConsole?.Invoke($"{module}: applyConfiguration(action={action}, stepId={stepId}");
 
         // The pre-init step is answered with null before any base processing.
         if (stepId == "ddc-pre-init")
@@ -369,31 +369,31 @@ namespace SOLNOTEC.SDK.MadVR.Envy
       {
       onConsole?.Invoke($"{module}: DeviceActionChanged " + data);
 
-      string[] dat;
-      string s1 = (data ?? string.Empty).Trim();
+      string[] tokens;
+      string selected = (data ?? string.Empty).Trim();
       int i;
-      string pC;
+      string choicesText;
       // Copies the choice text under the lock and parses it after release.
       lock (profilesChoicesLock)
-        { pC = actionProfiles ?? string.Empty; }
+        { choicesText = actionProfiles ?? string.Empty; }
 
       // If the input equals a line's display text, it is replaced by that line's key, so either
       // form is accepted.
-      foreach (string s in pC.Split('\n'))
+      foreach (string s in choicesText.Split('\n'))
         {
         i = s.IndexOf('\t');
-        if ((i > 0) && (s.Substring(i + 1) == s1))
-          s1 = s.Substring(0, i);
+        if ((i > 0) && (s.Substring(i + 1) == selected))
+          selected = s.Substring(0, i);
         }
 
-      dat = s1.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+      tokens = selected.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
       // Only a two-token key with a numeric second token activates a profile. "3 1" calls
       // activateProfile("3", "1"), while a group header key such as "3" has one token and is only
       // logged.
-      if ((dat.Length == 2) && int.TryParse(dat[1], out int _))
+      if ((tokens.Length == 2) && int.TryParse(tokens[1], out int _))
         {
-        madvr.activateProfile(dat[0], dat[1]);
+        madvr.activateProfile(tokens[0], tokens[1]);
         return;
         }
 
