@@ -24,13 +24,11 @@ namespace SOLNOTEC.SDK.Device
             _list = newList(item, number);
         }
 
-        protected SOLNOTECListButtonsDevice dac() { return mDevice; }
-
-        protected SOLNOTECListButtonsDevice cpdac => mDevice;
+        protected SOLNOTECListButtonsDevice device => mDevice;
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            return new CPLLCSDKExtensionUIButtonList(owner, cpdac.coverType, 1, item, number);
+            return new CPLLCSDKExtensionUIButtonList(owner, device.coverType, 1, item, number);
         }
     }
 }

@@ -21,8 +21,8 @@ namespace SOLNOTEC.SDK.Device
 
         protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke(String.Format("{0}_newlist_{1}:{2}", dac().Name, item, number));
-            return new CPLLCSDKExtensionUIListInterlock(owner, cpdac.coverType, 100, item, number);
+            onConsole?.Invoke(String.Format("{0}_newlist_{1}:{2}", device.Name, item, number));
+            return new CPLLCSDKExtensionUIListInterlock(owner, device.coverType, 100, item, number);
         }
 
         #endregion
@@ -37,7 +37,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public void setMode(string mode)
         {
-            onConsole?.Invoke(dac().Name+"_setMode:"+mode);
+            onConsole?.Invoke(device.Name+"_setMode:"+mode);
             (_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }
     }
