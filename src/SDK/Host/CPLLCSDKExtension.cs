@@ -99,7 +99,7 @@ namespace SOLNOTEC.SDK.Host
         if (!Settings.hasUi)
           removePropertiesUI();
 
-        onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: CPLLCSDKExtension created! isTesting is {isTesting}");
+        onConsole?.Invoke($"SOLNOTEC.SDK.Host: CPLLCSDKExtension created! isTesting is {isTesting}");
 
         establishLicense();                             // establishLicense must power up first!!
         establishDebugging();
@@ -113,7 +113,7 @@ namespace SOLNOTEC.SDK.Host
 
     public override void Dispose()
       {
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: CPLLCSDKExtension dispose called!");
+      onConsole?.Invoke("SOLNOTEC.SDK.Host: CPLLCSDKExtension dispose called!");
 
       // lickey() stays null for the license manager, hence the null-conditional calls.
       lickey()?.Dispose();
@@ -132,7 +132,7 @@ namespace SOLNOTEC.SDK.Host
 
     protected void linkAgain(Action link)
       {
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: CPLLCSDKExtension linkAgain called!");
+      onConsole?.Invoke("SOLNOTEC.SDK.Host: CPLLCSDKExtension linkAgain called!");
 
       int pollToken;
 
@@ -145,7 +145,7 @@ namespace SOLNOTEC.SDK.Host
         // thread. A run that calls linkDone itself stays matched and may reschedule.
         if ((linkThread == Thread.CurrentThread) && linkTokenExec != linkToken)
           {
-          onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: CPLLCSDKExtension linkAgain attempted reenter!");
+          onConsole?.Invoke("SOLNOTEC.SDK.Host: CPLLCSDKExtension linkAgain attempted reenter!");
           return;
           }
 
@@ -179,7 +179,7 @@ namespace SOLNOTEC.SDK.Host
 
     private void linkAgainTimeout(Action link, int token)
       {
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: linkTimeout Token: {token}");
+      onConsole?.Invoke($"SOLNOTEC.SDK.Host: linkTimeout Token: {token}");
 
       lock (pollLock)
         {
@@ -210,14 +210,14 @@ namespace SOLNOTEC.SDK.Host
 
     protected void linkDone()
       {
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: CPLLCSDKExtension linkDone called");
+      onConsole?.Invoke("SOLNOTEC.SDK.Host: CPLLCSDKExtension linkDone called");
 
       linkDone(false);
       }
 
     private void linkDone(bool stop)
       {
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: CPLLCSDKExtension linkDone called stop={stop}");
+      onConsole?.Invoke($"SOLNOTEC.SDK.Host: CPLLCSDKExtension linkDone called stop={stop}");
 
       SOLNOTECPolling oldPolling;
 
@@ -245,7 +245,7 @@ namespace SOLNOTEC.SDK.Host
 
     protected void establishDebugging()
       {
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: CPLLCSDKExtension establishDebugging called.");
+      onConsole?.Invoke("SOLNOTEC.SDK.Host: CPLLCSDKExtension establishDebugging called.");
 
       dbgswch().onException = onException;             // For Debug exceptions, onException will be used regardless of whether debug is on or off
       dbgswch().onConsole = isTesting ? toConsole : null;   // onConsole cannot be used for Thread, etc. support exceptions, but those become more optional.
@@ -264,7 +264,7 @@ namespace SOLNOTEC.SDK.Host
       Settings.isTesting = b;
       dbgswch().onConsole = b ? toConsole : null;                 // This must be done before propogation to the node
 
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: debugSwitchChanged({b}) called (nd={nd != null})");
+      onConsole?.Invoke($"SOLNOTEC.SDK.Host: debugSwitchChanged({b}) called (nd={nd != null})");
 
       if (nd != null)
         nd.onConsole = b ? toConsole : null;                              // Pass through debug state to node
@@ -283,7 +283,7 @@ namespace SOLNOTEC.SDK.Host
 
       // The license manager assembly is always licensed and never creates a LicenseKey.
       setLicenseManager(thisModule == "License.Manager");
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: CPLLCSDKExtension establishLicense called with module of {thisModule} (isLicenseManager: {isLicenseManager})");
+      onConsole?.Invoke($"SOLNOTEC.SDK.Host: CPLLCSDKExtension establishLicense called with module of {thisModule} (isLicenseManager: {isLicenseManager})");
 
       if (isLicenseManager)
         {
@@ -304,7 +304,7 @@ namespace SOLNOTEC.SDK.Host
 
     public override void onEnd(bool reset)
       {
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: CPLLCSDKExtension onEnd(reset={reset}) called isLicensed={isLicensed}");
+      onConsole?.Invoke($"SOLNOTEC.SDK.Host: CPLLCSDKExtension onEnd(reset={reset}) called isLicensed={isLicensed}");
 
       base.onEnd(reset);
 
@@ -313,9 +313,9 @@ namespace SOLNOTEC.SDK.Host
         onLicenseExpired();
       }
 
-    protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, System.Collections.Generic.IDictionary<string, DriverEntityValue?> values)
+    protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
       {
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: ApplyConfigurationItems(action={action}, stepId={stepId}");
+      onConsole?.Invoke($"SOLNOTEC.SDK.Host: ApplyConfigurationItems(action={action}, stepId={stepId}");
 
       // On the first begin-apply call, isWriteProtectActions becomes true, and writeProtectActions
       // is then cleared. Every later begin-apply call leaves it false.
@@ -347,7 +347,7 @@ namespace SOLNOTEC.SDK.Host
         lickey().applyKey(ctnsKey, changed, _licenseKey);               // Triggers onLicensed() event
         }
 
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: ApplyConfigurationItems done");
+      onConsole?.Invoke("SOLNOTEC.SDK.Host: ApplyConfigurationItems done");
 
       return handleApplyConfigurationItemsReturn();
       }
@@ -359,7 +359,7 @@ namespace SOLNOTEC.SDK.Host
 
     protected void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
       {
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: establishConfiguration called");
+      onConsole?.Invoke("SOLNOTEC.SDK.Host: establishConfiguration called");
 
       CPLLCIO.fillIn(nd.Args.Definition.Items);
       ConfigurationController = new DelegateDataDrivenConfigurationController(nd.Args, func, null, null);
@@ -374,7 +374,7 @@ namespace SOLNOTEC.SDK.Host
 
     public ConfigurationItemErrors handleApplyConfigurationItemsReturn()
       {
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: handleApplyConfigurationItemsReturn (action: {isWriteProtectActions} )");
+      onConsole?.Invoke($"SOLNOTEC.SDK.Host: handleApplyConfigurationItemsReturn (action: {isWriteProtectActions} )");
 
       if (isWriteProtectActions)          // Write-protect _URL and such to avoid second ApplyConfigurationAction
         {
@@ -399,7 +399,7 @@ namespace SOLNOTEC.SDK.Host
             eDict.Remove(key);
 
           if (removeKeys.Count > 0)
-            onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: ApplyConfigurationItems FCIK - refetching");
+            onConsole?.Invoke("SOLNOTEC.SDK.Host: ApplyConfigurationItems FCIK - refetching");
           }
         }
 
@@ -413,28 +413,28 @@ namespace SOLNOTEC.SDK.Host
     protected void invalidIPAddress()
       {
       // Each invalid call marks the matching error in eDict and on the node through CPLLCIO.
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: invalidIPAddress");
+      onConsole?.Invoke("SOLNOTEC.SDK.Host: invalidIPAddress");
 
       CPLLCIO.invalidIPAddress(eDict, nd);
       }
 
     protected void invalidUsernamePassword()
       {
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: invalidUsernamePassword");
+      onConsole?.Invoke("SOLNOTEC.SDK.Host: invalidUsernamePassword");
 
       CPLLCIO.invalidUsernamePassword(eDict, nd);
       }
 
     protected void invalidToken()
       {
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: invalidToken");
+      onConsole?.Invoke("SOLNOTEC.SDK.Host: invalidToken");
 
       CPLLCIO.invalidToken(eDict, nd);
       }
 
     protected void invalidURL()
       {
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: invalidURL");
+      onConsole?.Invoke("SOLNOTEC.SDK.Host: invalidURL");
 
       CPLLCIO.invalidURL(eDict, nd);
       }
@@ -463,7 +463,7 @@ namespace SOLNOTEC.SDK.Host
 
     private void licenseChanged()
       {
-      onConsole?.Invoke($"{"SOLNOTEC.SDK.Host"}: licenseChanged() (isLicensed={lickey().isLicensed}, extensionIsLicensed={isLicensed}) called");
+      onConsole?.Invoke($"SOLNOTEC.SDK.Host: licenseChanged() (isLicensed={lickey().isLicensed}, extensionIsLicensed={isLicensed}) called");
 
       // A repeated report of the same state triggers no callbacks.
       if (isLicensed == lickey().isLicensed)
