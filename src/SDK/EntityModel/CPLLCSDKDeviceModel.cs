@@ -134,7 +134,7 @@ namespace SOLNOTEC.SDK.EntityModel
             {
                 // Availability requires all three conditions. Example: licensed true and parent
                 // online, but the device is unavailable, gives false.
-                isAvailable( state && parentOnline && device().isAvailable );
+                setAvailable( state && parentOnline && device().isAvailable );
 
                 Capabilities.licenseStateChanged(state, parentOnline);
             }
@@ -147,7 +147,7 @@ namespace SOLNOTEC.SDK.EntityModel
         /// Writes availability into the RD_LICENSED property. Before Link has created it, or if it
         /// holds another type, the call silently does nothing.
         /// </summary>
-        private void isAvailable(bool b)
+        private void setAvailable(bool b)
         {
             if (!owner().Properties.TryGetValue(CPLLCIO.RD_LICENSED, out ICPLLCProperty property))
                 return;
@@ -272,7 +272,7 @@ namespace SOLNOTEC.SDK.EntityModel
                     availables.Add(CPLLCIO.CreateAvailableValue(choice.Key, string.IsNullOrEmpty(choice.Value) ? choice.Key : choice.Value));
                 }
 
-                string name2 = resolveActionName(name);
+                string choicesName = resolveActionName(name);
                 // Any previous action and choices property with this name are removed first, so
                 // calling again replaces them instead of adding a duplicate.
                 removeAction(name);
@@ -285,7 +285,7 @@ namespace SOLNOTEC.SDK.EntityModel
                     return;
                 }
 
-                owner().Properties[name2] = new SOLNOTECProperty<IEnumerable<DriverEntityAvailableValue>>(owner(), name2)
+                owner().Properties[choicesName] = new SOLNOTECProperty<IEnumerable<DriverEntityAvailableValue>>(owner(), choicesName)
                 {
                    Value = availables
                 };
@@ -298,7 +298,7 @@ namespace SOLNOTEC.SDK.EntityModel
                     parameter,
                     null,
                     null,
-                    name2
+                    choicesName
                     )
                 .onExecuted += (args, kvpAction) =>
                 {
@@ -333,15 +333,15 @@ namespace SOLNOTEC.SDK.EntityModel
             // The action is removed whether or not a choices property exists.
             SOLNOTECAction.Remove(owner(), name);
 
-            string name2 = resolveActionName(name);
+            string choicesName = resolveActionName(name);
 
-            if (!owner().Properties.TryGetValue(name2, out ICPLLCProperty property))
+            if (!owner().Properties.TryGetValue(choicesName, out ICPLLCProperty property))
                 return;
 
             // The property is removed and also taken out of the owner's dictionary, so a later
             // establishChoiceAction can reuse the name.
             property.Remove();
-            owner().Properties.Remove(name2);
+            owner().Properties.Remove(choicesName);
         }
         private string resolveActionName(string name)
         {
@@ -368,7 +368,7 @@ namespace SOLNOTEC.SDK.EntityModel
                 {
                     // Unlike licenseStateChanged, this write uses only the device's availability,
                     // because the licence was already checked above.
-                    this.isAvailable(device().isAvailable);
+                    this.setAvailable(device().isAvailable);
                     if (!device().isAvailable)
                     {
                         Capabilities.Offline();
@@ -392,7 +392,7 @@ namespace SOLNOTEC.SDK.EntityModel
             {
                 // Availability is cleared before the capabilities go offline, so status reads
                 // false even if Capabilities.Offline throws.
-                isAvailable(false);
+                setAvailable(false);
 
                 Capabilities.Offline();
             }
