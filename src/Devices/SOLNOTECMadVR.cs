@@ -57,11 +57,11 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private readonly Decoder _receiveDecoder = (new UTF8Encoding(false)).GetDecoder();
         /// <summary>
-        /// _synEnvy guards _tcp and _disposed across Link, bind and Dispose; _synSocket guards only
-        /// _pollTimer.
+        /// _synEnvy guards _tcp and _disposed across Link, bind and Dispose; _synPollTimer guards
+        /// only _pollTimer.
         /// </summary>
         private readonly object _synEnvy = new object();
-        private readonly object _synSocket = new object();
+        private readonly object _synPollTimer = new object();
         /// <summary>
         /// _profiles also serves as the lock for all poll state: the three collections,
         /// _pendingGroup, _pollingProfiles and _pollQueued.
@@ -390,7 +390,7 @@ namespace SOLNOTEC.Devices
         {
             if (onConsole != null)
                 onConsole("SOLNOTECMadVR.startPollTimer()");
-            lock (_synSocket)
+            lock (_synPollTimer)
             {
                 var timer = _pollTimer;
                 if (timer != null)
@@ -409,7 +409,7 @@ namespace SOLNOTEC.Devices
         {
             if (onConsole != null)
                 onConsole("SOLNOTECMadVR.stopPollTimer()");
-            lock (_synSocket)
+            lock (_synPollTimer)
             {
                 var timer = _pollTimer;
                 if (timer != null)
