@@ -361,9 +361,7 @@ namespace SOLNOTEC.SDK.Host
       {
       onConsole?.Invoke("SOLNOTEC.SDK.Host: establishConfiguration called");
 
-      CPLLCIO.fillIn(nd.Args.Definition.Items);
-      ConfigurationController = new DelegateDataDrivenConfigurationController(nd.Args, func, null, null);
-      nd.ConfigurationController = ConfigurationController;
+      endExtension(func);
       }
 
     public static bool nativePools(DriverControllerCreationArgs args)
